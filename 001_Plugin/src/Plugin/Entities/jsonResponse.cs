@@ -1,0 +1,10 @@
+using System;
+
+namespace Plugin.Entities
+{
+    [Serializable]
+    class jsonResponse
+    {
+        public string encryptedData;
+    }
+}
