@@ -665,7 +665,7 @@ namespace Plugin
                 if (requestStatus.ToLower().Equals("ok"))
                 {
 
-                    EncryptedData resultFinish = Finish(_urlSignatureFinish, result);
+                    EncryptedData resultFinish = Finish(_urlRsaFinish, result);
 
                     if (!resultFinish.Status)
                         throw new Exception(resultFinish.Message);

@@ -1,7 +1,7 @@
 using Org.BouncyCastle.Asn1.Oiw;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
-using ServicesPlugin;
+using static Plugin.ServicesPlugin;
 using System;
 using System.Collections.Generic;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ServicesPlugin;
+using static Plugin.ServicesPlugin;
 using Plugin.Entities; 
 
 namespace Plugin.Util

@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 
 using Plugin;
 using Plugin.Entities;
-using Plugin.ServicesPlugin;
+using static Plugin.ServicesPlugin;
 
 namespace ApiMobileId
 {
@@ -25,7 +25,7 @@ namespace ApiMobileId
             Identity identity = new Identity(cpf, "CPF");
 
             ///Solicitação de assinatura para o servidor passando os parametros.
-            EncryptedData encryptedData = ServicesPlugin.Instance.Signature(EnumSignatureType.CADES, algoritmoHash, identity,
+            EncryptedData encryptedData = ServicesPlugin.Instance.Signature(EnumSignatureType.RSA, algoritmoHash, identity,
                                                                            null, null, true,
                                                                            "Assinador VELROVO", listHashes);
             return encryptedData;
@@ -55,7 +55,7 @@ namespace ApiMobileId
             Identity identity = new Identity(cpf, "CPF");
 
             ///Solicitação de assinatura para o servidor passando os parametros.
-            EncryptedData encryptedData = ServicesPlugin.Instance.Signature(EnumSignatureType.CADES, algoritmoHash, identity,
+            EncryptedData encryptedData = ServicesPlugin.Instance.Signature(EnumSignatureType.RSA, algoritmoHash, identity,
                                                                            null, null, true,
                                                                            "Assinador VELROVO", listHashes);
             return encryptedData;
