@@ -82,7 +82,7 @@ namespace Plugin.Util
                 foreach (RecipientInformation recipient in c)
                 {
                     byte[] recoveredContent = recipient.GetContent(privateKeyParams);
-                    result = Encoding.Default.GetString(recoveredContent);
+                    result = Encoding.UTF8.GetString(recoveredContent);
                 }
 
 

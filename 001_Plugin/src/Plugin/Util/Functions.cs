@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using static Plugin.ServicesPlugin;
 using Plugin.Entities; 
 
@@ -31,12 +32,12 @@ namespace Plugin.Util
             Dictionary<string, string> values = new Dictionary<string, string>();
             try
             {
-                var values_array = json.Replace("\"", "").Replace("{", "").Replace("}", "");
-                var array_itens = values_array.Split(',');
+                var values_array = json.Replace("{", "").Replace("}", "");
+                var array_itens = Regex.Split(values_array, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 
                 for (int i = 0; i < array_itens.Count(); i++)
                 {
-                    var value_details = array_itens[i].Split(':');
+                    var value_details = array_itens[i].Replace("\"", "").Split(new[] { ':' }, 2);
                     values.Add(value_details[0], value_details[1]);
                 }
                 return values;
