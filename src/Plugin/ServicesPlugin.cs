@@ -173,9 +173,7 @@ namespace Plugin
             {
                 WebRequest request = WebRequest.Create(url);
 
-                if (!string.IsNullOrEmpty(_proxyAddress) && _proxyPort != 0 && !string.IsNullOrEmpty(_proxyUsername) && !string.IsNullOrEmpty(_proxyPassword) &&
-                    !string.IsNullOrEmpty(_proxyAddress) && _proxyPort != 0 && !string.IsNullOrEmpty(_proxyUsername) && !string.IsNullOrEmpty(_proxyPassword)
-                    )
+                if (!string.IsNullOrEmpty(_proxyAddress) && _proxyPort != 0 && !string.IsNullOrEmpty(_proxyUsername) && !string.IsNullOrEmpty(_proxyPassword))
                 {
                     WebProxy proxy = new WebProxy(_proxyAddress, _proxyPort);
                     proxy.Credentials = new NetworkCredential(_proxyUsername, _proxyPassword);
@@ -205,9 +203,9 @@ namespace Plugin
                         memoryStream.Write(buffer, 0, count);
 
                     }
-                    FileStream outputFile2 = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
-                    outputFile2.Write(memoryStream.ToArray(), 0, memoryStream.ToArray().Length);
-                    outputFile2.Close();
+                    FileStream fileStream = new FileStream(outputFile, FileMode.Create, FileAccess.Write);
+                    fileStream.Write(memoryStream.ToArray(), 0, memoryStream.ToArray().Length);
+                    fileStream.Close();
 
                     memoryStream.Close();
                     output.Close();
@@ -376,11 +374,11 @@ namespace Plugin
 
                         if (resultFinish.Status)
                         {
-                            long utcTicks = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
+                            long epochTicks = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
 
-                            DateTime validFrom = new DateTime(utcTicks + (Convert.ToInt64(jsonId.certificate.validoDe) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
-                            DateTime validTo = new DateTime(utcTicks + (Convert.ToInt64(jsonId.certificate.validoAte) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
-                            DateTime birthDate = new DateTime(utcTicks + (Convert.ToInt64(jsonId.certificate.dataNascimento) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
+                            DateTime validFrom = new DateTime(epochTicks + (Convert.ToInt64(jsonId.certificate.validoDe) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
+                            DateTime validTo = new DateTime(epochTicks + (Convert.ToInt64(jsonId.certificate.validoAte) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
+                            DateTime birthDate = new DateTime(epochTicks + (Convert.ToInt64(jsonId.certificate.dataNascimento) * TimeSpan.TicksPerMillisecond), DateTimeKind.Utc);
 
                             bool isIcp = Convert.ToBoolean(jsonId.certificate.isIcp);
                             bool isPj = Convert.ToBoolean(jsonId.certificate.isPj);
@@ -553,8 +551,8 @@ namespace Plugin
                 listResult = new List<Base64CertificateReturn>();
                 foreach (certificados cert in jsonCertificate.certificados)
                 {
-                    bool asAny = listResult.Where(c => c.NumeroSerie == cert.numeroSerie).Count() > 0;
-                    if (!asAny)
+                    bool hasAny = listResult.Where(c => c.NumeroSerie == cert.numeroSerie).Count() > 0;
+                    if (!hasAny)
                     {
                         listResult.Add(new Base64CertificateReturn(cert.numeroSerie,
                                                                    cert.emissor,
