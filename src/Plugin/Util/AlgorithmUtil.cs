@@ -24,9 +24,9 @@ namespace Plugin.Util
         }
 
         private Dictionary<string, string> signXhash = new Dictionary<string, string>();
-        private Dictionary<string, string> signXencript = new Dictionary<string, string>();
+        private Dictionary<string, string> signXencrypt = new Dictionary<string, string>();
         private Dictionary<string, string> hashXsign = new Dictionary<string, string>();
-        private Dictionary<string, string> oidXanem = new Dictionary<string, string>();
+        private Dictionary<string, string> oidXname = new Dictionary<string, string>();
         private Dictionary<string, string> nameXoid = new Dictionary<string, string>();
 
         private AlgorithmUtil()
@@ -34,23 +34,23 @@ namespace Plugin.Util
             signXhash.Add(PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id, OiwObjectIdentifiers.IdSha1.Id);
             signXhash.Add(PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, Org.BouncyCastle.Asn1.Nist.NistObjectIdentifiers.IdSha256.Id);
 
-            signXencript.Add(PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id, PkcsObjectIdentifiers.RsaEncryption.Id);
-            signXencript.Add(PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, PkcsObjectIdentifiers.RsaEncryption.Id);
+            signXencrypt.Add(PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id, PkcsObjectIdentifiers.RsaEncryption.Id);
+            signXencrypt.Add(PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, PkcsObjectIdentifiers.RsaEncryption.Id);
 
             hashXsign.Add(OiwObjectIdentifiers.IdSha1.Id, PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id);
             hashXsign.Add(Org.BouncyCastle.Asn1.Nist.NistObjectIdentifiers.IdSha256.Id, PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id);
 
-            oidXanem.Add(OiwObjectIdentifiers.IdSha1.Id, "SHA1");
-            oidXanem.Add(Org.BouncyCastle.Asn1.Nist.NistObjectIdentifiers.IdSha256.Id, "SHA256");
-            oidXanem.Add(PkcsObjectIdentifiers.RsaEncryption.Id, "RSA");
-            oidXanem.Add(PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id, "SHA1withRSA");
-            oidXanem.Add(PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, "SHA256withRSA");
-            oidXanem.Add(CmsEnvelopedGenerator.Aes128Cbc, "Aes128Cbc");
-            oidXanem.Add(CmsEnvelopedGenerator.Aes192Cbc, "Aes192Cbc");
-            oidXanem.Add(CmsEnvelopedGenerator.Aes256Cbc, "Aes256Cbc");
-            oidXanem.Add(CmsEnvelopedGenerator.DesEde3Cbc, "DesEde3Cbc");
-            oidXanem.Add("1.3.6.1.4.1.188.7.1.1.2", "IdeaCbc");
-            oidXanem.Add(CmsEnvelopedGenerator.RC2Cbc, "RC2Cbc");
+            oidXname.Add(OiwObjectIdentifiers.IdSha1.Id, "SHA1");
+            oidXname.Add(Org.BouncyCastle.Asn1.Nist.NistObjectIdentifiers.IdSha256.Id, "SHA256");
+            oidXname.Add(PkcsObjectIdentifiers.RsaEncryption.Id, "RSA");
+            oidXname.Add(PkcsObjectIdentifiers.Sha1WithRsaEncryption.Id, "SHA1withRSA");
+            oidXname.Add(PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, "SHA256withRSA");
+            oidXname.Add(CmsEnvelopedGenerator.Aes128Cbc, "Aes128Cbc");
+            oidXname.Add(CmsEnvelopedGenerator.Aes192Cbc, "Aes192Cbc");
+            oidXname.Add(CmsEnvelopedGenerator.Aes256Cbc, "Aes256Cbc");
+            oidXname.Add(CmsEnvelopedGenerator.DesEde3Cbc, "DesEde3Cbc");
+            oidXname.Add("1.3.6.1.4.1.188.7.1.1.2", "IdeaCbc");
+            oidXname.Add(CmsEnvelopedGenerator.RC2Cbc, "RC2Cbc");
 
             nameXoid.Add("SHA1", OiwObjectIdentifiers.IdSha1.Id);
             nameXoid.Add("SHA-1", OiwObjectIdentifiers.IdSha1.Id);
@@ -81,12 +81,12 @@ namespace Plugin.Util
 
         public string GetEncryptionAlgOid(string signatureAlgOid)
         {
-            return signXencript[signatureAlgOid];
+            return signXencrypt[signatureAlgOid];
         }
 
         public string GetAlgorithmName(string oid)
         {
-            return oidXanem[oid];
+            return oidXname[oid];
         }
 
         public string GetAlgorithmOid(string name)

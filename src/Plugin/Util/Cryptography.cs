@@ -37,8 +37,7 @@ namespace Plugin.Util
             {
                 var stream = new FileStream(keyFile, FileMode.Open, FileAccess.Read);
                 var pr = new PemReader(new StreamReader(stream));
-                var KeyPair = (AsymmetricCipherKeyPair)pr.ReadObject();
-                return KeyPair;
+                return (AsymmetricCipherKeyPair)pr.ReadObject();
             }
             catch (Exception error)
             {
